@@ -1,0 +1,4 @@
+namespace NXLoginCore
+{
+	public enum SessionTypes { NonPersistent, Persistent, Resumable, AutoResume }
+}
