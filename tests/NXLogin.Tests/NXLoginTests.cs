@@ -131,6 +131,11 @@ namespace NXLogin.Tests
 			Process x = Process.Start("xwininfo", "-root -display :60");
 			x.WaitForExit();
 			Assert.NotEqual(0, x.ExitCode);
+
+			// A file that leaves UseBuiltinX out starts no XWin outside Windows; :59 has no session
+			File.WriteAllText(file, "<ClientConnectionSettings><RemoteHost>localhost</RemoteHost><NxDisplayNum>59</NxDisplayNum></ClientConnectionSettings>");
+			File.Delete(Path.Combine(home, ".nxlogin-59.pid"));
+			Assert.Contains("Remote command failed", Check(3, "-r", "-f", file));
 		}
 	}
 }

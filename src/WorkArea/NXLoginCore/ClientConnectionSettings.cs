@@ -14,8 +14,8 @@ namespace NXLoginCore
 		public string RemoteNxAgentCmd = "nxagent";
 		public string NxGeometry;
 		public bool RemotePassword;
-		public bool UseBuiltinX = true;
 		// The builtin X server (XWin) exists on Windows only
+		public bool UseBuiltinX = OperatingSystem.IsWindows();
 		public int LocalX11DisplayNum = OperatingSystem.IsWindows() ? 0 : -1;
 		public bool UseLocalX11HostDisplayNotation;
 		public bool XAuthEnabled = true;
