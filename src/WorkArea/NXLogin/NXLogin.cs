@@ -118,7 +118,7 @@ namespace NXLogin
 			bool verbose = false;
 			bool password = false;
 			bool noPath = false;
-			bool forceAuth = false;
+			bool disableXAuth = false;
 			
 			string settingsFile = null;
 			string host = null;
@@ -157,7 +157,7 @@ namespace NXLogin
 							geometry = NextArg(args, optind++);
 							break;
 						case "-ac":
-							forceAuth = true;
+							disableXAuth = true;
 							break;
 						default:
 							ShowUsage();
@@ -233,7 +233,7 @@ namespace NXLogin
 				settings.RemoteNxAgentCmd = remoteNX3Cmd;
 			}
 
-			if (forceAuth) {
+			if (disableXAuth) {
 				settings.XAuthEnabled = false;
 			}
 
